@@ -97,7 +97,7 @@ namespace PeopleCounterLite
 
         //程式一執行就要做算人數功能,因為重開起來人數可能會不一樣
         //讀取與完成後,作為 in,out 的基準
-        public void InitPeopleCount()
+        public bool InitPeopleCount()
         {
             HttpWebRequest WebReq = (HttpWebRequest)WebRequest.Create("http://" + IPAdress + "/cgi-bin/cmd/encoder?GET_IVS_MSG=OC,3");
             WebReq.Credentials = new NetworkCredential(Loginuser, Loginpassword);
@@ -113,8 +113,8 @@ namespace PeopleCounterLite
                         string line;
                         while ((line = reader.ReadLine()) != null)
                         {
-                            // Ends the read early when IsRunning is false; any error leaves the
-                            // baseline unchanged.
+                            // Ends the read early when IsRunning is false; that or any error leaves
+                            // the baseline unread and returns false.
                             if (IsRunning == false)
                             {
                                 break;
@@ -127,7 +127,7 @@ namespace PeopleCounterLite
                                 {
                                     inPeople = int.Parse(inPeo);
                                     outPeople = int.Parse(outPeo);
-                                    break;
+                                    return true;
                                 }
                             }
                         }
@@ -135,10 +135,14 @@ namespace PeopleCounterLite
                 }
             }
 
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                // As in CheckConnection, the settings window shows the error so that the settings
+                // can be corrected and saved again.
+                Button_Click_OpenSetting(this, null);
+                settingWindow.Label_Connection.Content = ex.Message;
             }
+            return false;
         }
         /// <summary>
         /// Runs on the background thread and reads the counting stream line by line until it ends,
@@ -212,8 +216,18 @@ namespace PeopleCounterLite
                 }
             }
 
-            catch (Exception)
+            catch (ThreadAbortException)
             {
+            }
+            catch (Exception ex)
+            {
+                // Counting stops with this thread, so the settings window shows the error; saving
+                // starts counting again.
+                this.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    Button_Click_OpenSetting(this, null);
+                    settingWindow.Label_Connection.Content = ex.Message;
+                }));
             }
 
         }
@@ -222,8 +236,12 @@ namespace PeopleCounterLite
             if (IsRunning == true)
             {
                 // The baseline is read on the UI thread before the stream thread starts, so
-                // loading waits for this first request.
-                InitPeopleCount();
+                // loading waits for this first request. Without a baseline the stream thread would
+                // add the camera's whole totals, so it does not start.
+                if (InitPeopleCount() == false)
+                {
+                    return;
+                }
                 //Create a sample thread
                 sample = new Thread(new ThreadStart(People));
                 //Start thread
