@@ -12,8 +12,8 @@ namespace PeopleCounterLite
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            System.Reflection.Assembly explorer = Assembly.GetEntryAssembly();
-            var attributes = explorer.GetCustomAttributes(typeof(AssemblyProductAttribute), false);
+            Assembly entryAssembly = Assembly.GetEntryAssembly();
+            var attributes = entryAssembly.GetCustomAttributes(typeof(AssemblyProductAttribute), false);
             // Requires the entry assembly to have an AssemblyProduct attribute, otherwise indexing
             // attributes[0] throws.
             string productName = ((AssemblyProductAttribute)attributes[0]).Product;
