@@ -383,10 +383,8 @@ namespace PeopleCounterLite
             {
                 MPoint MPT = new MPoint();
                 // The return value is not checked, so a failed call reports (0,0).
-                MouseMonitorHelper.GetCursorPos(out MPT);
-                var p = new System.Windows.Point(MPT.X, MPT.Y);
-                return p;
-
+                GetCursorPos(out MPT);
+                return new System.Windows.Point(MPT.X, MPT.Y);
             }
         }
     }
