@@ -277,7 +277,7 @@ namespace PeopleCounterLite
             {
                 try
                 {
-                    if (MouseMonitorHelper.HaveUsedTo())
+                    if (MouseMonitorHelper.HasMoved())
                     {
                         MouseMonitorHelper.CheckCount = 0;
                     }
@@ -305,7 +305,7 @@ namespace PeopleCounterLite
         /// </summary>
         private void MouseMoveFunction(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (MouseMonitorHelper.HaveUsedTo())
+            if (MouseMonitorHelper.HasMoved())
             {
                 // Restarting the timer begins a new idle interval.
                 Timer_MouseMove.Stop();
@@ -366,7 +366,7 @@ namespace PeopleCounterLite
             /// Returns true when the screen cursor position has changed since the last call and
             /// stores the new position; the first call is true unless the cursor is at (0,0).
             /// </summary>
-            public static bool HaveUsedTo()
+            public static bool HasMoved()
             {
                 Point currentPosition = GetMousePoint();
                 if (currentPosition == mousePosition)
